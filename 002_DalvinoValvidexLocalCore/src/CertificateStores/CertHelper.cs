@@ -1,0 +1,24 @@
+using System.Collections.Generic;
+using System.Security.Cryptography.X509Certificates;
+
+namespace Dalvino.Valvidex.Local.Core.CertificateStores
+{
+    static class CertHelper
+    {
+        /// <summary>
+        /// Copies the collection so LINQ operators can be applied; order matches the collection's
+        /// enumeration order.
+        /// </summary>
+        public static IList<X509Certificate2> ToList(this X509Certificate2Collection fcollection)
+        {
+            X509Certificate2Enumerator enumerator = fcollection.GetEnumerator();
+            IList<X509Certificate2> ilist = new List<X509Certificate2>();
+            while (enumerator.MoveNext())
+            {
+                ilist.Add(enumerator.Current);
+            }
+
+            return ilist;
+        }
+    }
+}
