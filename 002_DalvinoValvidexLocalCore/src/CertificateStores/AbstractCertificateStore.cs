@@ -8,7 +8,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using NLog;
 using Dalvino.Valvidex.Local.Core.Avalonia;
-using Dalvino.Valvidex.Local.Core.Logger;
 using Dalvino.Valvidex.Local.Core.Models;
 using Dalvino.Valvidex.Local.Core.Utils;
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
-using Dalvino.Valvidex.Local.Core.Logger;
 using Dalvino.Valvidex.Local.Core.Models;
 
 namespace Dalvino.Valvidex.Local.Core.CertificateStores
