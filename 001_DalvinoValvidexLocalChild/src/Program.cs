@@ -105,21 +105,22 @@ namespace Dalvino.Valvidex.Local.Child
 
         private static void _registerToRoot(string name, int port)
         {
-            HttpClientHandler hndlr = new HttpClientHandler {UseProxy = false};
+            using HttpClientHandler hndlr = new HttpClientHandler {UseProxy = false};
 
-            var client = new HttpClient(hndlr);
+            using var client = new HttpClient(hndlr);
             client.BaseAddress = new Uri("https://127.0.0.1:38888/Handshake/Child");
 
             var path = AppDomain.CurrentDomain.BaseDirectory;
             var fileName = AppDomain.CurrentDomain.FriendlyName;
-            // BaseDirectory ends with a separator, so the name is appended directly.
-            var filePathName = string.Format("{0}{1}.exe", path, fileName);
+            // BaseDirectory ends with a separator, so the name is appended directly; only Windows
+            // programs end in ".exe".
+            var filePathName = string.Format(RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "{0}{1}.exe" : "{0}{1}", path, fileName);
             var pid = System.Diagnostics.Process.GetCurrentProcess().Id;
 
 
             // The response is read only to wait for completion; an HTTP error status does not
             // throw, so only transport failures trigger a retry.
-            var response =
+            using var response =
                 client.GetAsync($"?name={Uri.EscapeDataString(name ?? string.Empty)}&port={port}&path={Uri.EscapeDataString(filePathName)}&pid={pid}")
                     .Result;
         }

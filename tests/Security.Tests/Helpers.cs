@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -6,8 +7,12 @@ using Avalonia;
 using Avalonia.Headless;
 using Dalvino.Valvidex.Local.Core;
 using Dalvino.Valvidex.Local.Core.Avalonia;
+using Dalvino.Valvidex.Local.Root;
+using Dalvino.Valvidex.Local.Root.Helpers;
 using JKang.IpcServiceFramework;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Xunit;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(Security.Tests.Helpers))]
 
@@ -62,5 +67,53 @@ namespace Security.Tests
                 X509SignatureGenerator.CreateForRSA(key, RSASignaturePadding.Pkcs1),
                 DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(30), serial);
         }
+    }
+
+    /// <summary>
+    /// Root on its fixed HTTPS address, which needs the trusted certificate that .ci/run makes, and the Child
+    /// program from the tests' folder under "Prirefen", which needs an X display; the Child registers itself.
+    /// </summary>
+    public class RootAndChild : IAsyncLifetime
+    {
+        public static readonly string ChildPath = Path.Combine(AppContext.BaseDirectory, "Dalvino.Valvidex.Local.Child");
+        private readonly IHost _root = Program.CreateHostBuilder(new string[0]).Build();
+
+        public HttpClient Client { get; } = new HttpClient { BaseAddress = new Uri("https://127.0.0.1:38888") };
+
+        public async Task InitializeAsync()
+        {
+            await _root.StartAsync();
+            Process.Start(ChildPath).Dispose();
+            await Registered(0);
+        }
+
+        /// <summary>
+        /// The Child registered as the user, once a process other than that one has registered it.
+        /// </summary>
+        public static async Task<ChildInstance> Registered(int formerPid)
+        {
+            for (var i = 0; i < 300; i++)
+            {
+                var child = OnlineChilds.GetChild(Environment.UserName);
+                if (child != null && child.Pid != formerPid)
+                {
+                    return child;
+                }
+                await Task.Delay(100);
+            }
+            throw new TimeoutException("The Child did not register");
+        }
+
+        public async Task DisposeAsync()
+        {
+            OnlineChilds.GetChild(Environment.UserName)?.Pid.TryKillByPid();
+            await _root.StopAsync();
+            _root.Dispose();
+        }
+    }
+
+    [CollectionDefinition("Root and Child")]
+    public class RootAndChildCollection : ICollectionFixture<RootAndChild>
+    {
     }
 }

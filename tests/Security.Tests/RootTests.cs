@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Security.Cryptography.X509Certificates;
@@ -13,7 +14,6 @@ namespace Security.Tests
 {
     public class RootTests : IClassFixture<WebApplicationFactory<Program>>
     {
-        private static readonly string ChildPath = Path.Combine(AppContext.BaseDirectory, "Dalvino.Valvidex.Local.Child.exe");
         private readonly HttpClient _client;
 
         public RootTests(WebApplicationFactory<Program> factory)
@@ -42,33 +42,62 @@ namespace Security.Tests
         }
 
         [Fact]
-        public async Task HandshakeChild_RegistersOnlyAChildUnderRootsPrirefenFolder()
+        public async Task HandshakeChild_RegistersOnlyTheChildProgramUnderRootsPrirefenFolder()
         {
-            var outside = await _client.GetAsync("/Handshake/Child?name=outsider&port=1&pid=1&path=/tmp/Dalvino.Valvidex.Local.Child.exe");
-            Assert.Equal(HttpStatusCode.BadRequest, outside.StatusCode);
-            Assert.Equal("Path is invalid", await outside.Content.ReadAsStringAsync());
-            Assert.Null(OnlineChilds.GetChild("outsider"));
+            var beside = Path.Combine(AppContext.BaseDirectory, "../../../Prirefen2/Dalvino.Valvidex.Local.Child");
+            foreach (var path in new[] { "/tmp/Dalvino.Valvidex.Local.Child.exe", beside, Path.GetFullPath(beside) })
+            {
+                var outside = await Register(path);
+                Assert.Equal(HttpStatusCode.BadRequest, outside.StatusCode);
+                Assert.Equal("Path is invalid", await outside.Content.ReadAsStringAsync());
+            }
 
-            (await Register("insider", 1)).EnsureSuccessStatusCode();
-            Assert.Equal(1, OnlineChilds.GetChild("insider").Port);
-            OnlineChilds.RemoveChildTokenIfExists("insider");
+            // A process that does not run the Child program at that path (here: the tests) is refused too.
+            var stranger = await Register(RootAndChild.ChildPath);
+            Assert.Equal(HttpStatusCode.BadRequest, stranger.StatusCode);
+            Assert.Equal("Process is invalid", await stranger.Content.ReadAsStringAsync());
+            Assert.Null(OnlineChilds.GetChild("outsider"));
+        }
+
+        private Task<HttpResponseMessage> Register(string path)
+        {
+            return _client.GetAsync($"/Handshake/Child?name=outsider&port=1&pid={Environment.ProcessId}&path={Uri.EscapeDataString(path)}");
+        }
+    }
+
+    [Collection("Root and Child")]
+    public class RootAndChildTests
+    {
+        private readonly HttpClient _client;
+
+        public RootAndChildTests(RootAndChild root)
+        {
+            _client = root.Client;
         }
 
         [Fact]
-        public async Task HandshakeBrowser_AnswersAChildThatAnswersOverIpc()
+        public async Task HandshakeBrowser_AnswersTheChildThatRegisteredItself_StartedAgainOnceGone()
         {
             var user = Environment.UserName;
-            OnlineChilds.RemoveChildTokenIfExists(user);
-
-            // A Child that does not answer is dropped after Root's retries; with none left the call fails.
-            (await Register("gone", Helpers.FreePort())).EnsureSuccessStatusCode();
-            var failure = await Assert.ThrowsAnyAsync<Exception>(() => _client.GetAsync("/Handshake/Browser"));
-            Assert.Equal("No more childs left", failure.Message);
-            Assert.Null(OnlineChilds.GetChild("gone"));
-
-            (await Register(user, Helpers.StartIpcChild())).EnsureSuccessStatusCode();
+            var child = await RootAndChild.Registered(0);
+            Assert.Equal(RootAndChild.ChildPath, child.Path);
             Assert.Equal(user, await _client.GetStringAsync("/Handshake/Browser"));
             Assert.Equal("Child: " + user, await _client.GetStringAsync($"/Test/Hello?childName={user}"));
+
+            // The Child's process with a port that it does not listen on is refused, and the Child stays.
+            var moved = await _client.GetAsync(
+                $"/Handshake/Child?name={user}&port={Helpers.FreePort()}&pid={child.Pid}&path={Uri.EscapeDataString(child.Path)}");
+            Assert.Equal("Process is invalid", await moved.Content.ReadAsStringAsync());
+            Assert.Equal(child.Port, OnlineChilds.GetChild(user).Port);
+
+            // A Child that is gone is started again from its path and registers anew.
+            using (var process = Process.GetProcessById(child.Pid))
+            {
+                process.Kill();
+                process.WaitForExit();
+            }
+            Assert.Equal(user, await _client.GetStringAsync("/Handshake/Browser"));
+            Assert.NotEqual(child.Pid, (await RootAndChild.Registered(child.Pid)).Pid);
         }
 
         [Fact]
@@ -83,8 +112,7 @@ namespace Security.Tests
             {
                 store.Open(OpenFlags.ReadWrite);
             }
-            var user = Environment.UserName;
-            (await Register(user, Helpers.StartIpcChild())).EnsureSuccessStatusCode();
+            var user = (await RootAndChild.Registered(0)).Name;
             using var stranger = Helpers.Certificate("CN=Security Test Stranger");
             var signing = await _client.PostAsJsonAsync("/Signing/Sign", new SignModel
             {
@@ -96,11 +124,6 @@ namespace Security.Tests
             var signed = await signing.Content.ReadFromJsonAsync<SignResult>();
             Assert.Equal("general_exception", signed.ErrorCode);
             Assert.Contains("Neranda pasirašymui skirto sertifikato", signed.Exception);
-        }
-
-        private Task<HttpResponseMessage> Register(string name, int port)
-        {
-            return _client.GetAsync($"/Handshake/Child?name={name}&port={port}&pid=0&path={Uri.EscapeDataString(ChildPath)}");
         }
     }
 }

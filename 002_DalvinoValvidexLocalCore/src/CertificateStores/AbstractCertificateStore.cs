@@ -68,7 +68,7 @@ namespace Dalvino.Valvidex.Local.Core.CertificateStores
             {
                 // The store's key object is not reused; a new provider is opened on the same
                 // container so a password or parent window can be supplied.
-                var privateKey = NewKeyProvider((RSACryptoServiceProvider) cert.PrivateKey, model.pinEncrypted);
+                using var privateKey = NewKeyProvider((RSACryptoServiceProvider) cert.PrivateKey, model.pinEncrypted);
                 
                 if(privateKey.CspKeyContainerInfo != null)
                 {

@@ -116,6 +116,7 @@ namespace Dalvino.Valvidex.Local.Root.Controllers
                     Thread.Sleep(TimeSpan.FromSeconds(3.0));
                     return GetClientWithAvailabilityCheck(childName, false);
                 }
+                throw;
             }
 
             return null;

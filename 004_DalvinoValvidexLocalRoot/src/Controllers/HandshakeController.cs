@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Cors;
 using Microsoft.AspNetCore.Mvc;
 using Dalvino.Valvidex.Core.Utils;
 using Dalvino.Valvidex.Local.Core;
+using Dalvino.Valvidex.Local.Root.Helpers;
 using System.Runtime;
 using System.IO;
 
@@ -61,6 +62,12 @@ namespace Dalvino.Valvidex.Local.Root.Controllers
                 }
             }
 
+            if (!pid.RunsAndListens(path, port))
+            {
+                _logger.Error($"Handshake/Child. Bad process. Child name: {name}, port: {port}, path: {path}, pid: {pid}");
+                return this.BadRequest("Process is invalid");
+            }
+
             OnlineChilds.Add(name, port, path, pid);
             _logger.Trace($"Success Handshake/Child named:{name}, running on port: {port}, path:{path}");
             return Ok($"Hello child {name} running on port: {port}");
@@ -77,7 +84,7 @@ namespace Dalvino.Valvidex.Local.Root.Controllers
                 var rootPath = GetPathUpToDirectory(v, rootExeDir);
                 if (rootPath != null)
                 {
-                    if (!childExePath.StartsWith(rootPath))
+                    if (!Path.GetFullPath(childExePath).StartsWith(rootPath + Path.DirectorySeparatorChar))
                     {
                         return false;
                     }

@@ -36,26 +36,25 @@ namespace Dalvino.Valvidex.Local.Root.Controllers
             _logger.Trace("Started Signing/SelectCertificate: childName: {0}, sessionId: {1}, store: {2}, purpose: {3}", childName, sessionId, store, purpose);
             _logger.Trace("Signing/SelectCertificate. Current clients: {0}", OnlineChilds.AsString());
 
-            // Allows at most two attempts. An IPC failure costs one attempt; any other exception
-            // returns an error result at once.
+            // Allows at most two attempts. An IPC failure costs one attempt; any other exception, or a
+            // second IPC failure, returns an error result at once.
             int repeat = 2;
 
             while (repeat > 0)
             {
                 try
                 {
-                    // Blocks on the task with .Result, so a fault can reach the catches wrapped in
-                    // an AggregateException.
-                    result = GetClient(childName, sessionId, memoryCache).InvokeAsync(x => x.SelectCertificateFrom(store, purpose, message, withLog)).Result;
+                    // Blocks on the task's awaiter, so a fault reaches the catches unwrapped.
+                    result = GetClient(childName, sessionId, memoryCache).InvokeAsync(x => x.SelectCertificateFrom(store, purpose, message, withLog)).GetAwaiter().GetResult();
                     repeat = 0;
                 }
-                catch (IpcServerException ex)
+                catch (IpcServerException ex) when (repeat > 1)
                 {
                     repeat--;
                     _logger.Error(ex, "Error Signing/SelectCertificate. Current clients: {0}", OnlineChilds.AsString());
                     // Kills the helper process that failed, so the next attempt's GetClient can
                     // reach a new one.
-                    OnlineChilds.GetChild(childName).Pid.TryKillByPid();
+                    OnlineChilds.GetChild(childName ?? memoryCache.Get<string>(sessionId))?.Pid.TryKillByPid();
                     // Gives the helper two seconds to come back before the retry.
                     Thread.Sleep(TimeSpan.FromSeconds(2));
                 }
@@ -67,8 +66,6 @@ namespace Dalvino.Valvidex.Local.Root.Controllers
             }
 
             _logger.Trace("Success Signing/SelectCertificate");
-            // After two IPC failures in a row, result is still null and that null is returned with
-            // no error code.
             return result;
         }
 

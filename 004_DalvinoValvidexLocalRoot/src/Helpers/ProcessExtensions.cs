@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 
 namespace Dalvino.Valvidex.Local.Root.Helpers
@@ -21,6 +22,34 @@ namespace Dalvino.Valvidex.Local.Root.Helpers
             }
             catch (Exception)
             {
+            }
+        }
+
+        /// <summary>
+        /// Whether the process of that id runs the program at that path and, on Linux, listens on that loopback
+        /// port (a listening socket's line in /proc/net/tcp names the inode that one of its /proc/PID/fd links to).
+        /// </summary>
+        public static bool RunsAndListens(this int pid, string path, int port)
+        {
+            try
+            {
+                using var process = Process.GetProcessById(pid);
+                if (process.MainModule?.FileName != path)
+                {
+                    return false;
+                }
+                if (!RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+                {
+                    return true;
+                }
+                var sockets = File.ReadLines("/proc/net/tcp").Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                    .Where(fields => fields[1] == $"0100007F:{port:X4}" && fields[3] == "0A")
+                    .Select(fields => $"socket:[{fields[9]}]").ToList();
+                return Directory.GetFiles($"/proc/{pid}/fd").Any(fd => sockets.Contains(new FileInfo(fd).LinkTarget));
+            }
+            catch (Exception)
+            {
+                return false;
             }
         }
 
