@@ -26,7 +26,7 @@ namespace Dalvino.Valvidex.Local.Root.Controllers
         [HttpGet("GetVersion")]
         public string GetVersion()
         {
-            return "3.3.9";
+            return Consts.AppVersion;
         }
 
         [HttpGet("SelectCertificate")]
