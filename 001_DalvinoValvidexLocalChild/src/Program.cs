@@ -105,9 +105,9 @@ namespace Dalvino.Valvidex.Local.Child
 
         private static void _registerToRoot(string name, int port)
         {
-            using HttpClientHandler hndlr = new HttpClientHandler {UseProxy = false};
+            using HttpClientHandler handler = new HttpClientHandler {UseProxy = false};
 
-            using var client = new HttpClient(hndlr);
+            using var client = new HttpClient(handler);
             client.BaseAddress = new Uri("https://127.0.0.1:38888/Handshake/Child");
 
             var path = AppDomain.CurrentDomain.BaseDirectory;

@@ -27,16 +27,16 @@ namespace Dalvino.Valvidex.Local.Core.Avalonia
         /// <summary>
         /// Avalonia main constructor
         /// </summary>
-        /// <param name="cole">Certs to select from</param>
+        /// <param name="collection">Certs to select from</param>
         /// <param name="message">Message to display</param>
-        public CertChooseWindow(X509Certificate2Collection cole, string message)
+        public CertChooseWindow(X509Certificate2Collection collection, string message)
         {
             // Loading XAML here binds the list and message; the parameterless constructor loads
             // nothing.
-            this.InitializeComponent(cole, message);
+            this.InitializeComponent(collection, message);
         }
 
-        private void InitializeComponent(X509Certificate2Collection cole, string message)
+        private void InitializeComponent(X509Certificate2Collection collection, string message)
         {
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             CanResize = false;
@@ -46,7 +46,7 @@ namespace Dalvino.Valvidex.Local.Core.Avalonia
             //Style
             AvaloniaXamlLoader.Load(this);
             ////Context for window
-            DataContext = new UiData(cole, message);
+            DataContext = new UiData(collection, message);
         }
 
         /// <summary>
@@ -112,10 +112,10 @@ namespace Dalvino.Valvidex.Local.Core.Avalonia
         /// Each certificate becomes one list row; an empty collection leaves the list empty and OK
         /// returns null.
         /// </summary>
-        public UiData(X509Certificate2Collection cole, string message)
+        public UiData(X509Certificate2Collection collection, string message)
         {
             Items = new List<SelectCertificateModel>();
-            foreach (var cert in cole)
+            foreach (var cert in collection)
             {
                 Items.Add(new SelectCertificateModel
                 {

@@ -175,8 +175,8 @@ namespace Dalvino.Valvidex.Local.Core.CertificateStores
             {
                 // The PIN is written as UTF-16 with one trailing zero byte; for "1234" that gives
                 // 8 bytes plus 1, 9 in all.
-                byte[] properyBytes = System.Text.Encoding.Unicode.GetBytes(PinDecrypted(pinEncryptedBase64)).Append<byte>(0).ToArray();
-                rsaCng.Key.SetProperty(new CngProperty("SmartCardPin", properyBytes, CngPropertyOptions.None));
+                byte[] propertyBytes = System.Text.Encoding.Unicode.GetBytes(PinDecrypted(pinEncryptedBase64)).Append<byte>(0).ToArray();
+                rsaCng.Key.SetProperty(new CngProperty("SmartCardPin", propertyBytes, CngPropertyOptions.None));
             } else
             {
                 // Without a PIN, the key's own prompt is parented to the foreground window.
@@ -231,13 +231,13 @@ namespace Dalvino.Valvidex.Local.Core.CertificateStores
         }
         private SecureString ToSecured(string s)
         {
-            SecureString temp = new SecureString();
-            foreach (char chars in s)
+            SecureString secured = new SecureString();
+            foreach (char c in s)
             {
-                temp.AppendChar(chars);
+                secured.AppendChar(c);
             }
 
-            return temp;
+            return secured;
         }
     }
 }

@@ -6,7 +6,7 @@ namespace Dalvino.Valvidex.Local.Core.CertificateStores
 {
     class AllCertificateStore : AbstractCertificateStore
     {
-        public AllCertificateStore(bool enableLoging = false) : base(enableLoging)
+        public AllCertificateStore(bool enableLogging = false) : base(enableLogging)
         {
         }
 

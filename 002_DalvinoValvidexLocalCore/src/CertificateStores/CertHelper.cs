@@ -9,16 +9,16 @@ namespace Dalvino.Valvidex.Local.Core.CertificateStores
         /// Copies the collection so LINQ operators can be applied; order matches the collection's
         /// enumeration order.
         /// </summary>
-        public static IList<X509Certificate2> ToList(this X509Certificate2Collection fcollection)
+        public static IList<X509Certificate2> ToList(this X509Certificate2Collection collection)
         {
-            X509Certificate2Enumerator enumerator = fcollection.GetEnumerator();
-            IList<X509Certificate2> ilist = new List<X509Certificate2>();
+            X509Certificate2Enumerator enumerator = collection.GetEnumerator();
+            IList<X509Certificate2> list = new List<X509Certificate2>();
             while (enumerator.MoveNext())
             {
-                ilist.Add(enumerator.Current);
+                list.Add(enumerator.Current);
             }
 
-            return ilist;
+            return list;
         }
     }
 }

@@ -11,7 +11,7 @@ namespace Dalvino.Valvidex.Local.Core.CertificateStores
     [Obsolete("Unused. Left for future reference", true)]
     class USBCertificateStore : AbstractCertificateStore
     {
-        public USBCertificateStore(bool enableLoging = false) : base(enableLoging)
+        public USBCertificateStore(bool enableLogging = false) : base(enableLogging)
         {
         }
 

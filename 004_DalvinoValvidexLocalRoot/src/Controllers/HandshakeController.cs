@@ -77,19 +77,19 @@ namespace Dalvino.Valvidex.Local.Root.Controllers
         {
             _logger.Trace("Handshake.ValidateChildPath, childExePath: " + childExePath + ", rootExeDir: " + rootExeDir);
 
-            var rootExePath = new[] { "Prirefen (64 bit)", "Prirefen (32 bit)", "Prirefen" };
+            var rootDirNames = new[] { "Prirefen (64 bit)", "Prirefen (32 bit)", "Prirefen" };
 
-            foreach (var v in rootExePath)
+            foreach (var rootDirName in rootDirNames)
             {
-                var rootPath = GetPathUpToDirectory(v, rootExeDir);
+                var rootPath = GetPathUpToDirectory(rootDirName, rootExeDir);
                 if (rootPath != null)
                 {
                     if (!Path.GetFullPath(childExePath).StartsWith(rootPath + Path.DirectorySeparatorChar))
                     {
                         return false;
                     }
-                    var correctChildExePaths = new[] { "Dalvino.Valvidex.Local.Child.exe", "Dalvino.Valvidex.Local.Child", "Prirefen.Signer" };
-                    return correctChildExePaths.Any(kce => childExePath.EndsWith(kce));
+                    var childExeNames = new[] { "Dalvino.Valvidex.Local.Child.exe", "Dalvino.Valvidex.Local.Child", "Prirefen.Signer" };
+                    return childExeNames.Any(name => childExePath.EndsWith(name));
                 }
             }
             
@@ -107,15 +107,15 @@ namespace Dalvino.Valvidex.Local.Root.Controllers
 
             while (nameStart < path.Length)
             {
-                int trailingSeparators = path.IndexOfAny(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }, nameStart);
-                if (trailingSeparators == -1) trailingSeparators = path.Length;
+                int nameEnd = path.IndexOfAny(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }, nameStart);
+                if (nameEnd == -1) nameEnd = path.Length;
 
-                if (path.AsSpan(nameStart, trailingSeparators - nameStart).Equals(dirName, StringComparison.OrdinalIgnoreCase))
+                if (path.AsSpan(nameStart, nameEnd - nameStart).Equals(dirName, StringComparison.OrdinalIgnoreCase))
                 {
-                    return path.Substring(0, trailingSeparators);
+                    return path.Substring(0, nameEnd);
                 }
 
-                nameStart = trailingSeparators + 1;
+                nameStart = nameEnd + 1;
             }
 
             // Could not find original directory
