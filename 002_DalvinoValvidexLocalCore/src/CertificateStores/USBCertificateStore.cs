@@ -56,7 +56,7 @@ namespace Dalvino.Valvidex.Local.Core.CertificateStores
                     var pk = x.PrivateKey;
                     queried.Add(x);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                 }
             }

@@ -118,8 +118,6 @@ namespace Dalvino.Valvidex.Local.Root.Controllers
                 }
                 throw;
             }
-
-            return null;
         }
 
         private void StartChild(string childName, ChildInstance child)

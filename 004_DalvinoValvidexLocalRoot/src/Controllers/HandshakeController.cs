@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Mvc;
 using Dalvino.Valvidex.Core.Utils;
 using Dalvino.Valvidex.Local.Core;
 using Dalvino.Valvidex.Local.Root.Helpers;
-using System.Runtime;
+using System.Runtime.InteropServices;
 using System.IO;
 
 namespace Dalvino.Valvidex.Local.Root.Controllers
@@ -49,7 +49,7 @@ namespace Dalvino.Valvidex.Local.Root.Controllers
                 return this.BadRequest("Path is invalid");
             }
 
-            if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows))
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 var isCorrectCertificate = X509Extensions.CheckIfSignedFileCertificatesMatch(AppDomain.CurrentDomain.BaseDirectory + AppDomain.CurrentDomain.FriendlyName + ".exe", path);
                 if (!isCorrectCertificate.Item1)

@@ -5,9 +5,7 @@ using Microsoft.Extensions.Caching.Memory;
 using Dalvino.Valvidex.Local.Core;
 using Dalvino.Valvidex.Local.Core.Models;
 using Dalvino.Valvidex.Local.Root.Helpers;
-using NLog;
 using System;
-using System.Linq.Expressions;
 using System.Threading;
 
 namespace Dalvino.Valvidex.Local.Root.Controllers

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Caching.Memory;
 using Dalvino.Valvidex.Local.Core;
-using System.Linq.Expressions;
 
 namespace Dalvino.Valvidex.Local.Root.Controllers
 {

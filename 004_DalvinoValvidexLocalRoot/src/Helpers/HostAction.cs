@@ -1,8 +1,3 @@
-using NLog;
-using System.ServiceProcess;
-using Microsoft.AspNetCore.Hosting;
-using System.Linq.Expressions;
-
 namespace Dalvino.Valvidex.Local.Root.Helpers
 {
     /// <summary>
